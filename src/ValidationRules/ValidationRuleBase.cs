@@ -1,0 +1,41 @@
+using System;
+using System.Windows.Controls;
+
+namespace cytelio.ValidationRules
+{
+    public abstract class ValidationRuleBase : ValidationRule
+    {
+        /// <summary>
+        /// Reads the current source property value through the binding instead of the value passed
+        /// to Validate, so the rule sees the bound property itself. Returns null for anything that
+        /// is not a BindingExpression.
+        /// </summary>
+        protected System.Object GetBoundValue(System.Object value)
+        {
+            if (value is System.Windows.Data.BindingExpression)
+            {
+                var binding = (System.Windows.Data.BindingExpression)value;
+                var p = binding.GetType().GetProperty("ResolvedSourcePropertyName",
+                              System.Reflection.BindingFlags.Instance |
+                              System.Reflection.BindingFlags.Public |
+                              System.Reflection.BindingFlags.DeclaredOnly);
+
+                var resolvedSourcePropertyName = p.GetValue(binding, null);
+
+                var p2 = binding.GetType().GetProperty("ResolvedSource",
+                              System.Reflection.BindingFlags.Instance |
+                              System.Reflection.BindingFlags.Public |
+                              System.Reflection.BindingFlags.DeclaredOnly);
+
+                var resolvedSource = p2.GetValue(binding, null);
+                // Looks up the property by its resolved name on the source object; a missing
+                // property or null source throws here.
+                var resolvedSourceValue =
+                    resolvedSource.GetType().GetProperty(resolvedSourcePropertyName.ToString()).GetValue(resolvedSource,null);
+                return resolvedSourceValue;
+            }
+
+            return null;
+        }
+    }
+}
