@@ -94,10 +94,11 @@ namespace cytelio.Tests
                         byte[] raw = Encoding.ASCII.GetBytes(request);
                         stream.Write(raw, 0, raw.Length);
                         stream.CopyTo(response);
-                        string text = Encoding.ASCII.GetString(response.ToArray());
+                        byte[] received = response.ToArray();
+                        string text = Encoding.ASCII.GetString(received);
                         int headerEnd = text.IndexOf("\r\n\r\n") + 4;
-                        body = new byte[response.Length - headerEnd];
-                        Array.Copy(response.ToArray(), headerEnd, body, 0, body.Length);
+                        body = new byte[received.Length - headerEnd];
+                        Array.Copy(received, headerEnd, body, 0, body.Length);
                         return text.Substring(0, headerEnd);
                     }
                 }
