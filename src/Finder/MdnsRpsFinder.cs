@@ -98,21 +98,21 @@ namespace cytelio.Finder
 
                 client.Send(requestDataLxi, requestDataLxi.Length, broadcastAddress);
 
-                bool timedOut = false;
+                bool received = false;
                 do
                 {
                     try
                     {
                         byte[] ret = client.Receive(ref localEp);
-                        timedOut = true;
+                        received = true;
                         response.Add(ret);
                     }
                     catch (SocketException)
                     {
-                        timedOut = false;
+                        received = false;
                     }
                 }
-                while (timedOut);
+                while (received);
 
                 client.Close();
             }
