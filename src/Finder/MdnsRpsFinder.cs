@@ -64,7 +64,7 @@ namespace cytelio.Finder
                     if (response[i] > 0 && i >= 3)
                     {
                         ipAddressAsString = string.Format("{0}.{1}.{2}.{3}", 
-                            Convert.ToInt32( response[i - 3]), Convert.ToInt32(response[i - 2]), Convert.ToInt32(response[i - 1]), Convert.ToInt32( response[i]));
+                            response[i - 3], response[i - 2], response[i - 1], response[i]);
                         break;
                     }
                 }
