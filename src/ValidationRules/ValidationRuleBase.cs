@@ -12,27 +12,24 @@ namespace cytelio.ValidationRules
         /// </summary>
         protected System.Object GetBoundValue(System.Object value)
         {
-            if (value is System.Windows.Data.BindingExpression)
+            if (value is System.Windows.Data.BindingExpression binding)
             {
-                var binding = (System.Windows.Data.BindingExpression)value;
-                var p = binding.GetType().GetProperty("ResolvedSourcePropertyName",
+                var namePropertyInfo = binding.GetType().GetProperty("ResolvedSourcePropertyName",
                               System.Reflection.BindingFlags.Instance |
                               System.Reflection.BindingFlags.Public |
                               System.Reflection.BindingFlags.DeclaredOnly);
 
-                var resolvedSourcePropertyName = p.GetValue(binding, null);
+                var resolvedSourcePropertyName = namePropertyInfo.GetValue(binding, null);
 
-                var p2 = binding.GetType().GetProperty("ResolvedSource",
+                var sourcePropertyInfo = binding.GetType().GetProperty("ResolvedSource",
                               System.Reflection.BindingFlags.Instance |
                               System.Reflection.BindingFlags.Public |
                               System.Reflection.BindingFlags.DeclaredOnly);
 
-                var resolvedSource = p2.GetValue(binding, null);
+                var resolvedSource = sourcePropertyInfo.GetValue(binding, null);
                 // Looks up the property by its resolved name on the source object; a missing
                 // property or null source throws here.
-                var resolvedSourceValue =
-                    resolvedSource.GetType().GetProperty(resolvedSourcePropertyName.ToString()).GetValue(resolvedSource,null);
-                return resolvedSourceValue;
+                return resolvedSource.GetType().GetProperty(resolvedSourcePropertyName.ToString()).GetValue(resolvedSource,null);
             }
 
             return null;
